@@ -42,10 +42,10 @@ public sealed class TerrainSampleMod : Mod
     }
 
     [Command("glacier-vein", Description = "a vein of Glacier Ore in the ground 6 m east of you, or at x y z (~ for yours)", Permission = CommandPermission.Operator)]
-    Task Vein(CommandContext c, WorldPosition at = default) => Put(c, at, "glacier-ore-json", radius: 1.5, inside: true);
+    Task Vein(CommandContext c, WorldPosition at = default) => Put(c, at, "glacier-ore", radius: 1.5, inside: true);
 
     [Command("snow-mound", Description = "a mound of Packed Snow on the ground 6 m east of you, or at x y z (~ for yours)", Permission = CommandPermission.Operator)]
-    Task Mound(CommandContext c, WorldPosition at = default) => Put(c, at, "packed-snow-json", radius: 2, inside: false);
+    Task Mound(CommandContext c, WorldPosition at = default) => Put(c, at, "packed-snow", radius: 2, inside: false);
 
     /// <param name="inside">Paint over the top voxels (ore replaces the surface); add on top of them (a mound stands on it).</param>
     static async Task Put(CommandContext c, WorldPosition given, string block, double radius, bool inside)
@@ -78,10 +78,9 @@ public sealed class TerrainSampleMod : Mod
         var shape = BuildShape.Sphere(new(spot.X, inside ? ground - radius * 0.5 : ground, spot.Z), radius);
         // The cell id is cast to a byte. The check above only rules out ids of zero or below.
         var r = inside ? await Build.Paint(shape, (byte)handle.CellId, options) : await Build.Add(shape, (byte)handle.CellId, options);
-        // Fail is not followed by a return, so a refused build still reaches the next two checks.
         if (r.Refused) c.Fail($"{block}: refused ({r.Refusal})");
-        if (r.CellsChanged == 0) c.Fail($"{block}: no cell changed at ({spot.X:F1}, {ground:F1}, {spot.Z:F1}){(inside ? ": the ground there is Glacier Ore already" : "")}");
-        c.Reply($"{block}: cell {handle.CellId}, {r.CellsChanged} cells at ({spot.X:F1}, {ground:F1}, {spot.Z:F1})");
+        else if (r.CellsChanged == 0) c.Fail($"{block}: no cell changed at ({spot.X:F1}, {ground:F1}, {spot.Z:F1}){(inside ? ": the ground there is Glacier Ore already" : "")}");
+        else c.Reply($"{block}: cell {handle.CellId}, {r.CellsChanged} cells at ({spot.X:F1}, {ground:F1}, {spot.Z:F1})");
     }
 
     /// <summary>The height of the top solid cell under a point, or null over open air and void.</summary>
