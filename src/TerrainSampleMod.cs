@@ -62,6 +62,7 @@ public sealed class TerrainSampleMod : Mod
         // A handle with no positive cell id is refused here, before anything is built.
         if (found is not TableBlockHandle<TerrainMaterialBlock> handle || handle.CellId <= 0)
             throw new CommandException($"{block} isn't in this game's tables yet: restart once");
+        if (handle.CellId > byte.MaxValue) throw new CommandException($"{block}: cell {handle.CellId} doesn't fit a byte");
 
         double ground;
         // A null from GroundAt means no solid cell from GroundAbove over the point down to
@@ -76,7 +77,7 @@ public sealed class TerrainSampleMod : Mod
         // below the ground. Adding keeps the centre on the ground, so half the sphere rises above
         // it.
         var shape = BuildShape.Sphere(new(spot.X, inside ? ground - radius * 0.5 : ground, spot.Z), radius);
-        // The cell id is cast to a byte. The check above only rules out ids of zero or below.
+        // The checks above keep the cell id within the byte it is cast to.
         var r = inside ? await Build.Paint(shape, (byte)handle.CellId, options) : await Build.Add(shape, (byte)handle.CellId, options);
         if (r.Refused) c.Fail($"{block}: refused ({r.Refusal})");
         else if (r.CellsChanged == 0) c.Fail($"{block}: no cell changed at ({spot.X:F1}, {ground:F1}, {spot.Z:F1}){(inside ? ": the ground there is Glacier Ore already" : "")}");

@@ -37,6 +37,11 @@ public class TerrainSampleModTests
         Assert.Matches(@"^glacier-ore: cell 2, [1-9]\d* cells at \(16\.0, 0\.0, 10\.0\)$", Run(Player, "glacier-vein"));
         Assert.Equal(2, CellAt(new(16, -0.25, 10)).Material);
         Assert.Matches("^failed: glacier-ore: no cell changed .*: the ground there is Glacier Ore already$", Run(Player, "glacier-vein 16 0 10"));
+        var ore = Blocks.Find("glacier-ore")!;
+        ore.CellId = 259;
+        var refused = Run(default, "glacier-vein 20 0 20");
+        ore.CellId = 2;
+        Assert.Equal("glacier-ore: cell 259 doesn't fit a byte" + Environment.NewLine, refused);
     }
 
     [Fact]
