@@ -53,7 +53,7 @@ public sealed class TerrainSampleMod : Mod
         WorldPosition spot;
         // Any position other than default is used exactly as given.
         if (given != default) spot = given;
-        else if (c.Source.Player is { IsNone: false } actor && World.Position(c.Source.Player) is { } at)
+        else if (c.Source.Player is { IsNone: false } && World.Position(c.Source.Player) is { } at)
             spot = new(at.X + 6, at.Y, at.Z);   // six metres to your east, where you are not
         else
             throw new CommandException("only a player in the world can do this; a console gives a position: x y z");
@@ -72,7 +72,7 @@ public sealed class TerrainSampleMod : Mod
         catch (BuildException e) { throw new CommandException($"{block}: {e.Message}"); }
 
         // Edits are yours when you run the command.
-        var options = c.Source.Player is { IsNone: false } actor2 ? new BuildOptions { Actor = c.Source.Player } : BuildOptions.Default;
+        var options = c.Source.Player is { IsNone: false } ? new BuildOptions { Actor = c.Source.Player } : BuildOptions.Default;
         // Painting sinks the centre by half the radius, so with radius 1.5 the sphere sits 0.75
         // below the ground. Adding keeps the centre on the ground, so half the sphere rises above
         // it.
