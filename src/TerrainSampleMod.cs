@@ -1,7 +1,6 @@
-using System;
-
 namespace TerrainSample;
 
+using System;
 using System.Threading.Tasks;
 using Kiln;
 
